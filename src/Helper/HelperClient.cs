@@ -370,6 +370,13 @@ namespace LscWmi.Helper {
 			return buffer;
 		}
 
+		// WMI's status text object (COM)
+		[ComImport]
+		[Guid("EB87E1BD-3233-11D2-AEC9-00C04FB68820")]
+		private class WbemStatusCodeText
+		{
+		}
+
 		[ComImport]
 		[Guid("EB87E1BC-3233-11D2-AEC9-00C04FB68820")]
 		[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

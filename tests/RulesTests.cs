@@ -52,7 +52,7 @@ namespace LscWmi.Tests {
 			Assert.Equal(typeof(ManagementBaseObject).FullName, HelperClient.QueryValueText((int)CimType.Object, "x"));
 			Assert.Equal("1.5,2", HelperClient.QueryValueText((int)CimType.Real64 | 0x2000, "1.5,2"));
 			Assert.Equal("", HelperClient.QueryValueText((int)CimType.String, JValue.CreateNull()));
-			Assert.Equal("42", HelperClient.QueryValueText((int)CimType.UInt32, "42"));
+			Assert.Equal("42", HelperClient.QueryValueText((int)CimType.SInt32, "42"));
 		}
 
 		[Fact]

@@ -29,7 +29,7 @@ namespace LscWmi {
 		private readonly string password = null;
 		private readonly int timeoutSec = 20;
 
-		private const string ConnectFailedMessage = "Failed to connect to server.";
+		internal const string ConnectFailedMessage = "Failed to connect to server.";
 
 		public WmiQueryObject() { }
 
@@ -273,13 +273,13 @@ namespace LscWmi {
 				? this.InitLocalScope() : this.InitRemoteScope();
 		}
 
-		private ManagementScope InitLocalScope()
+		internal ManagementScope InitLocalScope()
 		{
 			ManagementScope scope = new ManagementScope(@"\\.\ROOT\cimv2");
 			return scope;
 		}
 
-		private ManagementScope InitRemoteScope()
+		internal ManagementScope InitRemoteScope()
 		{
 			ConnectionOptions options = new ConnectionOptions();
 			options.Impersonation = ImpersonationLevel.Impersonate;
@@ -300,73 +300,12 @@ namespace LscWmi {
 
 		private string QueryAndSave(string saveFilePath, ManagementScope scope, ObjectQuery query, int maxCount, int watchDogTimeout)
 		{
-			DateTime start = DateTime.Now;
 			var result = new JObject();
 			long n = 0;
 
 			try {
-				EnumerationOptions options =  new EnumerationOptions();
-				// Forward-only, semi-synchronous enumeration streams records as they arrive
-				// instead of buffering the whole log.
-				options.Rewindable = false;
-				options.ReturnImmediately = true;
-
-				// An existing file is overwritten. Each record is one JSON object per line, in
-				// UTF-8 without a BOM.
-				using (StreamWriter sw = new StreamWriter(saveFilePath, false, new UTF8Encoding(false)))
-				using (var searcher = new ManagementObjectSearcher(scope, query, options))
-				using (var logs = searcher.Get()) {
-					foreach (ManagementObject log in logs.OfType<ManagementObject>()) using (log) {
-						n ++;
-
-						object logData = log["Data"];
-						// Binary data becomes decimal bytes: {1, 255} gives "1,255".
-						string strData = logData is byte[]
-							? string.Join(",", ((byte[])logData).Select(p => p.ToString()).ToArray())
-							: logData + "";
-
-						object logInsertionStrings = log["InsertionStrings"];
-						string strInsertionStrings = logInsertionStrings is string[]
-							? string.Join(",", ((string[])logInsertionStrings).Select(p => p.ToString()).ToArray())
-							: logInsertionStrings + "";
-
-						Dictionary<string, string> row = new Dictionary<string, string>() {
-							{ "Category", log["Category"] + "" },
-							{ "CategoryString", log["CategoryString"] + "" },
-							{ "ComputerName", log["ComputerName"] + "" },
-							{ "Data", strData },
-							{ "EventCode", log["EventCode"] + "" },
-							{ "EventIdentifier", log["EventIdentifier"] + "" },
-							{ "EventType", log["EventType"] + "" },
-							{ "InsertionStrings", strInsertionStrings },
-							{ "Logfile", log["Logfile"] + "" },
-							{ "Message", log["Message"] + "" },
-							{ "RecordNumber", log["RecordNumber"] + "" },
-							{ "SourceName", log["SourceName"] + "" },
-							{ "TimeGenerated", log["TimeGenerated"] + "" },
-							{ "TimeWritten", log["TimeWritten"] + "" },
-							{ "Type", log["Type"] + "" },
-							{ "User", log["User"] + "" }
-						};
-
-						sw.WriteLine(JsonConvert.SerializeObject(row, Formatting.None));
-
-						// A maxCount of zero or less means no limit. The check comes after the
-						// write, so a maxCount of 100 yields exactly 100 lines.
-						if (maxCount > 0 && n >= maxCount) {
-							// Reached max count. finish collecting.
-							break;
-						}
-
-						// Checked only between records, so a long wait for the next record is not
-						// cut short. Zero or less disables the check.
-						if (watchDogTimeout > 0
-								&& (DateTime.Now - start).TotalMilliseconds >= watchDogTimeout) {
-							// Exceeded the watch-dog timeout. finish collecting.
-							break;
-						}
-					}
-				}
+				using (StreamWriter sw = CreateSaveFile(saveFilePath))
+					SaveRecords(sw, scope, query, maxCount, watchDogTimeout, ref n);
 
 				result.Add("result", "true");
 				result.Add("error", "");
@@ -377,18 +316,94 @@ namespace LscWmi {
 				result.Add("error", e.Message);
 				// Records already written stay in the file and are included in the count.
 				result.Add("count", n);
-
-				// Don't leave an empty file behind a failed query when nothing
-				// was written. Only an I/O failure of the delete is swallowed.
-				if (n == 0 && File.Exists(saveFilePath)) {
-					try {
-						File.Delete(saveFilePath);
-					} catch (IOException) {
-					}
-				}
+				RemoveEmptyFile(saveFilePath, n);
 			}
 
 			return result.ToString();
+		}
+
+		internal static StreamWriter CreateSaveFile(string saveFilePath)
+		{
+			// An existing file is overwritten. Each record is one JSON object per line, in
+			// UTF-8 without a BOM.
+			return new StreamWriter(saveFilePath, false, new UTF8Encoding(false));
+		}
+
+		// Writes the records, one line each, counting them in n as they are written
+		internal static void SaveRecords(StreamWriter sw, ManagementScope scope, ObjectQuery query, int maxCount, int watchDogTimeout, ref long n)
+		{
+			DateTime start = DateTime.Now;
+			EnumerationOptions options =  new EnumerationOptions();
+			// Forward-only, semi-synchronous enumeration streams records as they arrive
+			// instead of buffering the whole log.
+			options.Rewindable = false;
+			options.ReturnImmediately = true;
+
+			using (var searcher = new ManagementObjectSearcher(scope, query, options))
+			using (var logs = searcher.Get()) {
+				foreach (ManagementObject log in logs.OfType<ManagementObject>()) using (log) {
+					n ++;
+
+					object logData = log["Data"];
+					// Binary data becomes decimal bytes: {1, 255} gives "1,255".
+					string strData = logData is byte[]
+						? string.Join(",", ((byte[])logData).Select(p => p.ToString()).ToArray())
+						: logData + "";
+
+					object logInsertionStrings = log["InsertionStrings"];
+					string strInsertionStrings = logInsertionStrings is string[]
+						? string.Join(",", ((string[])logInsertionStrings).Select(p => p.ToString()).ToArray())
+						: logInsertionStrings + "";
+
+					Dictionary<string, string> row = new Dictionary<string, string>() {
+						{ "Category", log["Category"] + "" },
+						{ "CategoryString", log["CategoryString"] + "" },
+						{ "ComputerName", log["ComputerName"] + "" },
+						{ "Data", strData },
+						{ "EventCode", log["EventCode"] + "" },
+						{ "EventIdentifier", log["EventIdentifier"] + "" },
+						{ "EventType", log["EventType"] + "" },
+						{ "InsertionStrings", strInsertionStrings },
+						{ "Logfile", log["Logfile"] + "" },
+						{ "Message", log["Message"] + "" },
+						{ "RecordNumber", log["RecordNumber"] + "" },
+						{ "SourceName", log["SourceName"] + "" },
+						{ "TimeGenerated", log["TimeGenerated"] + "" },
+						{ "TimeWritten", log["TimeWritten"] + "" },
+						{ "Type", log["Type"] + "" },
+						{ "User", log["User"] + "" }
+					};
+
+					sw.WriteLine(JsonConvert.SerializeObject(row, Formatting.None));
+
+					// A maxCount of zero or less means no limit. The check comes after the
+					// write, so a maxCount of 100 yields exactly 100 lines.
+					if (maxCount > 0 && n >= maxCount) {
+						// Reached max count. finish collecting.
+						break;
+					}
+
+					// Checked only between records, so a long wait for the next record is not
+					// cut short. Zero or less disables the check.
+					if (watchDogTimeout > 0
+							&& (DateTime.Now - start).TotalMilliseconds >= watchDogTimeout) {
+						// Exceeded the watch-dog timeout. finish collecting.
+						break;
+					}
+				}
+			}
+		}
+
+		// Don't leave an empty file behind a failed query when nothing
+		// was written. Only an I/O failure of the delete is swallowed.
+		internal static void RemoveEmptyFile(string saveFilePath, long n)
+		{
+			if (n == 0 && File.Exists(saveFilePath)) {
+				try {
+					File.Delete(saveFilePath);
+				} catch (IOException) {
+				}
+			}
 		}
 
 		private string Query(ManagementScope scope, ObjectQuery query)

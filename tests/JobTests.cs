@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LscWmi.Tests {
 	// The jobs through WmiQueryObject, against the stand-in's sample data
-	public class JobTests : IDisposable {
+	public partial class JobTests : IDisposable {
 		private const string EventQuery = "SELECT * FROM Win32_NTLogEvent";
 		private readonly string saveFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
 

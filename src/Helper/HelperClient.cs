@@ -356,7 +356,7 @@ namespace LscWmi.Helper {
 			return Encoding.UTF8.GetString(ReadExactly(pipe, length));
 		}
 
-		private static byte[] ReadExactly(Stream stream, int size)
+		internal static byte[] ReadExactly(Stream stream, int size)
 		{
 			byte[] buffer = new byte[size];
 			int read = 0;

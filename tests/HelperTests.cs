@@ -76,6 +76,9 @@ namespace LscWmi.Tests {
 			Assert.Equal(unchecked((int)0x80041010), (int)query["hresult"]);
 			Assert.Equal(0, (int)query["count"]);
 			Assert.False(File.Exists(saveFile));
+			// A WBEM code gets WMI's status text, not the helper's description; other codes keep it.
+			Assert.NotEqual("helper text", HelperClient.WmiErrorMessage((int)query["hresult"], "helper text"));
+			Assert.Equal("helper text", HelperClient.WmiErrorMessage(unchecked((int)0x80040154), "helper text"));
 
 			string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "events.txt");
 			JObject open = Exchange("save-local", ".", ".", Environment.UserName, "", EventQuery, missing);

@@ -266,7 +266,7 @@ namespace LscWmi.Helper {
 		internal static string WmiErrorMessage(int hr, string description)
 		{
 			const int facilityMask = unchecked((int)0xFFFFF000);
-			const int wbemFacility = unchecked((int)0x80040000);
+			const int wbemFacility = unchecked((int)0x80041000);
 
 			if ((hr & facilityMask) == wbemFacility)
 				return WbemStatusText(hr) ?? new ManagementException(null).Message;

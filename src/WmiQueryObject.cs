@@ -103,10 +103,10 @@ namespace LscWmi {
 
 			// An identity the helper cannot log on with falls back to the
 			// in-process client
-			string u1, u2;
+			string logonUser, logonDomain;
 			// Only the yes/no answer matters here. The split identity is worked out again when the
 			// helper starts.
-			return HelperClient.TryNetworkIdentity(domain, username, out u1, out u2);
+			return HelperClient.TryNetworkIdentity(domain, username, out logonUser, out logonDomain);
 		}
 
 		// Site settings (SA_KALLISTA_HOME/etc/lsc-site.conf)
@@ -275,8 +275,7 @@ namespace LscWmi {
 
 		internal ManagementScope InitLocalScope()
 		{
-			ManagementScope scope = new ManagementScope(@"\\.\ROOT\cimv2");
-			return scope;
+			return new ManagementScope(@"\\.\ROOT\cimv2");
 		}
 
 		internal ManagementScope InitRemoteScope()
